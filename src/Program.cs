@@ -1,0 +1,313 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+
+namespace MeteoDataDownload
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            WebClient webClient = new WebClient();
+
+            int[] mC = { 31, 28, 31, 30, 31, 30, 31, 31, 30, 31, 30, 31 };
+            int dateStart;
+
+            int year = DateTime.Now.Year, month = DateTime.Now.Month, day = DateTime.Now.Day, hour = DateTime.Now.Hour;
+            StreamWriter sw;
+            StreamReader sr;
+            string[] line;
+
+            //Calculate the date to start downloading from 
+            int year1 = int.Parse(args[2]);
+
+            if (((year1 % 4 == 0) && (year1 % 100 != 0)) || (year1 % 400 == 0))
+            {
+                mC[1] = 29;
+            }
+
+            int month1 = 1;
+            int day1 = 1;
+            int hour1 = -1;
+
+            if (System.IO.File.Exists("meteodata_" + args[0] + "_" + args[2] + ".csv"))
+            {
+                sr = new StreamReader("meteodata_" + args[0] + "_" + args[2] + ".csv");
+                // The first line is taken to be a header and skipped.
+                sr.ReadLine();
+
+                // Rows whose fifth column is "NULL" are passed over. A row that fails to parse,
+                // such as an empty line with fewer than five fields, throws and is skipped. The
+                // position of the last other row wins, so a row holding only the date fields still
+                // counts as saved.
+                while (!sr.EndOfStream)
+                {
+                    try
+                    {
+                        line = sr.ReadLine().Split(';');
+
+                        if (line[4] != "NULL")
+                        {
+                            year1 = int.Parse(line[0]);
+                            month1 = int.Parse(line[1]);
+                            day1 = int.Parse(line[2]);
+                            hour1 = int.Parse(line[3]);
+                        }
+                    }
+                    catch
+                    {
+                    }
+                }
+
+                sr.Close();
+            }
+
+
+            // Timestamps are packed as decimal digits yyyyMMddHH, so plain integer comparison
+            // orders them by time. For example, 2021-03-05 18h gives 2021030518. Adding 1 starts
+            // one hour after the last saved record. With nothing saved, hour1 = -1 makes the start
+            // hour 0 of 1 January.
+            dateStart = hour1 + 100 * (day1 + 100 * (month1 + 100 * year1)) + 1;
+
+            //Calculate the date to end downloading at 
+            int dateEnd = hour + 100 * (day + 100 * (month + 100 * year)) - 6;
+            if (hour < 6)
+            {
+                dateEnd = 18 + 100 * ((day - 1) + 100 * (month + 100 * year));
+                if (day == 1)
+                {
+                    dateEnd = month == 1
+                        ? 18 + 100 * (31 + 100 * (12 + 100 * (year - 1)))
+                        : 18 + 100 * (mC[month - 2] + 100 * ((month - 1) + 100 * year));
+                }
+            }
+
+            if (dateStart < dateEnd)
+            {
+                sw = new StreamWriter("meteodata_" + args[0] + "_" + args[2] + ".csv", true);
+
+                for (int i = dateStart; i <= dateEnd; i++)
+                {
+                    //Download data for each day from dateStart to dateEnd (with step = 3 hours)
+                    if ((i % 100 % 3 == 0) && (i % 100 < 24) && (i / 10000 % 100 < 13) && (i / 10000 % 100 > 0) && (i / 100 % 100 <= mC[i / 10000 % 100 - 1]) && (i / 100 % 100 > 0))
+                    {
+                        // Unpacking yyyyMMddHH: i/1000000 is the year, i/10000%100 the month,
+                        // i/100%100 the day and i%100 the hour. The variables hold those values
+                        // despite their names, so the URL path and CSV row run
+                        // year/month/day/hour.
+                        string day2 = (i / 10000 % 100).ToString(), month2 = (i / 1000000).ToString(), hour2 = (i / 100 % 100).ToString(), year2 = (i % 100).ToString();
+
+                        if (i / 10000 % 100 < 10)
+                        {
+                            day2 = "0" + day2;
+                        }
+
+                        if (i / 100 % 100 < 10)
+                        {
+                            hour2 = "0" + hour2;
+                        }
+
+                        if (i % 100 < 10)
+                        {
+                            year2 = "0" + year2;
+                        }
+
+                        try
+                        {
+                            // Pages are decoded as UTF-8 so the Cyrillic labels searched for below
+                            // can match.
+                            webClient.Encoding = Encoding.UTF8;
+                            string download = webClient.DownloadString("http://old.meteoinfo.ru/archive-pogoda/russia/" + args[1] + "/" + args[0] + "/" + month2 + "/" + day2 + "/" + hour2 + "/" + year2);
+
+                            Console.WriteLine("Trying to download data from: http://old.meteoinfo.ru/archive-pogoda/russia/" + args[1] + "/" + args[0] + "/" + month2 + "/" + day2 + "/" + hour2 + "/" + year2);
+                            // The date fields are written before parsing. If parsing then fails,
+                            // the row keeps these fields and whatever values were already written.
+                            sw.Write(month2 + ";" + day2 + ";" + hour2 + ";" + year2 + ";");
+
+                            string a3 = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Температура воздуха"))));
+                            // The value is the text between the first "<b>" after the label (3
+                            // characters removed) and the next '<'. Dots become commas because ';'
+                            // separates the CSV fields.
+                            sw.Write(a3.Substring(a3.IndexOf("<b>")).Remove(0, 3).Split('<')[0].Replace('.', ',') + ";");
+
+                            string a4 = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Атмосферное давление на уровне станции"))));
+                            // 21 is the length of "<td class=pogodacell>". The cell text is taken
+                            // up to the next '<'.
+                            sw.Write(a4.Substring(a4.IndexOf("<td class=pogodacell>")).Remove(0, 21).Split('<')[0] + ";");
+
+                            string a5 = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Скорость ветра"))));
+                            sw.Write(a5.Substring(a5.IndexOf("<td class=pogodacell>")).Remove(0, 21).Split('<')[0] + ";");
+
+                            string a6 = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Направление ветра"))));
+                            a6 = a6.Substring(a6.IndexOf("<td class=pogodacell>")).Remove(0, 21).Split('<')[0];
+
+                            // Compass labels become degrees, with the first label at 0 and each
+                            // step adding 45. Any label not listed is written unchanged.
+                            switch (a6)
+                            {
+                                case "Ю":
+                                    a6 = "0";
+                                    break;
+
+                                case "Ю-З":
+                                    a6 = "45";
+                                    break;
+
+                                case "З":
+                                    a6 = "90";
+                                    break;
+
+                                case "C-З":
+                                    a6 = "135";
+                                    break;
+
+                                case "C":
+                                    a6 = "180";
+                                    break;
+
+                                case "C-В":
+                                    a6 = "225";
+                                    break;
+
+                                case "В":
+                                    a6 = "270";
+                                    break;
+
+                                case "Ю-В":
+                                    a6 = "315";
+                                    break;
+                            }
+
+                            sw.Write(a6);
+                        }
+                        catch
+                        {
+                            Console.WriteLine("Error!");
+                        }
+
+                        // Ends the row even after an error, giving an empty or partial line.
+                        sw.WriteLine();
+                    }
+                }
+
+                sw.Close();
+            }
+
+
+
+            //==================================================================MIN AND MAX TEMPERATURE===================================================
+
+            year1 = int.Parse(args[2]);
+
+            month1 = 1;
+            day1 = 1;
+            hour1 = -1;
+
+            int minHour = int.Parse(args[3]), maxHour = int.Parse(args[4]);
+            if(System.IO.File.Exists("minmax_" + args[0] + "_" + args[2] + ".csv"))
+            {
+                sr = new StreamReader("minmax_" + args[0] + "_" + args[2] + ".csv");
+                sr.ReadLine();
+
+                while (!sr.EndOfStream)
+                {
+                    try
+                    {
+                        line = sr.ReadLine().Split(';');
+
+                        if (line[4] != "NULL")
+                        {
+                            year1 = int.Parse(line[0]);
+                            month1 = int.Parse(line[1]);
+                            day1 = int.Parse(line[2]);
+                            hour1 = int.Parse(line[3]);
+                        }
+                    }
+                    catch
+                    {
+                    }
+                }
+
+                sr.Close();
+            }
+
+            dateStart = hour1 + 100 * (day1 + 100 * (month1 + 100 * year1)) + 1;
+            dateEnd = hour + 100 * (day + 100 * (month + 100 * year)) - 6;
+            if (hour < 6)
+            {
+                dateEnd = 18 + 100 * ((day - 1) + 100 * (month + 100 * year));
+                if (day == 1)
+                {
+                    dateEnd = month == 1
+                        ? 18 + 100 * (31 + 100 * (12 + 100 * (year - 1)))
+                        : 18 + 100 * (mC[month - 2] + 100 * ((month - 1) + 100 * year));
+                }
+            }
+
+            if (dateStart < dateEnd)
+            {
+                sw = new StreamWriter("minmax_" + args[0] + "_" + args[2] + ".csv", true);
+
+                for (int i = dateStart; i <= dateEnd; i++)
+                {
+                    // Only the two requested hours are fetched. If minHour equals maxHour, the
+                    // maximum branch below wins.
+                    if ((i % 100 == minHour) || (i % 100 == maxHour))
+                    {
+                        // Same calendar validity check as above, without the 3-hour step.
+                        if ((i % 100 < 24) && (i / 10000 % 100 < 13) && (i / 10000 % 100 > 0) && (i / 100 % 100 <= mC[i / 10000 % 100 - 1]) && (i / 100 % 100 > 0))
+                        {
+                            string day2 = (i / 10000 % 100).ToString(), month2 = (i / 1000000).ToString(), hour2 = (i / 100 % 100).ToString(), year2 = (i % 100).ToString();
+
+                            if (i / 10000 % 100 < 10)
+                            {
+                                day2 = "0" + day2;
+                            }
+
+                            if (i / 100 % 100 < 10)
+                            {
+                                hour2 = "0" + hour2;
+                            }
+
+                            if (i % 100 < 10)
+                            {
+                                year2 = "0" + year2;
+                            }
+
+                            try
+                            {
+                                webClient.Encoding = Encoding.UTF8;
+                                string download = webClient.DownloadString("http://old.meteoinfo.ru/archive-pogoda/russia/" + args[1] + "/" + args[0] + "/" + month2 + "/" + day2 + "/" + hour2 + "/" + year2);
+                                
+                                Console.WriteLine("Trying to download data from: http://old.meteoinfo.ru/archive-pogoda/russia/" + args[1] + "/" + args[0] + "/" + month2 + "/" + day2 + "/" + hour2 + "/" + year2);
+                                sw.Write(month2 + ";" + day2 + ";" + hour2 + ";" + year2 + ";");
+
+                                // Each row holds one value: the maximum at maxHour, otherwise the
+                                // minimum.
+                                if (i % 100 == maxHour)
+                                {
+                                    string a3 = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Максимальная температура"))));
+                                    sw.Write(a3.Substring(a3.IndexOf("<b>")).Remove(0, 3).Split('<')[0].Replace('.', ','));
+                                }
+                                else
+                                {
+                                    string a3 = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Минимальная температура"))));
+                                    sw.Write(a3.Substring(a3.IndexOf("<b>")).Remove(0, 3).Split('<')[0].Replace('.', ','));
+                                }
+
+                            }
+                            catch
+                            {
+
+                            }
+
+                            sw.WriteLine();
+                        }
+                    }
+                }
+                sw.Close();
+            }
+        }
+    }
+}

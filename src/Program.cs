@@ -158,15 +158,15 @@ namespace MeteoDataDownload
                                     a6 = "90";
                                     break;
 
-                                case "C-З":
+                                case "С-З":
                                     a6 = "135";
                                     break;
 
-                                case "C":
+                                case "С":
                                     a6 = "180";
                                     break;
 
-                                case "C-В":
+                                case "С-В":
                                     a6 = "225";
                                     break;
 

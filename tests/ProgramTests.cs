@@ -33,11 +33,11 @@ namespace MeteoDataDownload
         [Fact]
         public void ObservationsAreAppendedEveryThirdHour()
         {
-            string data = Page(3, "-1.5;745.3;4;Ю-З;-2.0;-1.0") + Page(9, "0.5;746.1;0;Штиль;;") + Page(12, "2.0;;3;З;;");
+            string data = Page(3, "-1.5;745.3;4;Ю-З;-2.0;-1.0") + Page(6, "-1.0;745.8;2;С-З;;") + Page(9, "0.5;746.1;0;Штиль;;") + Page(12, "2.0;;3;З;;");
 
             var (output, meteodata, _) = Run(data, Start(0), Start(0));
 
-            Assert.Equal(new[] { At(3) + ";-1,5;745.3;4;45", "", At(9) + ";0,5;746.1;0;Штиль", At(12) + ";2,0;", "" }, meteodata.Skip(2).Take(5));
+            Assert.Equal(new[] { At(3) + ";-1,5;745.3;4;45", At(6) + ";-1,0;745.8;2;135", At(9) + ";0,5;746.1;0;Штиль", At(12) + ";2,0;", "" }, meteodata.Skip(2).Take(5));
             Assert.Contains("Error!", output);
         }
 

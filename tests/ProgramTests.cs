@@ -20,10 +20,8 @@ namespace MeteoDataDownload
             return day.AddHours(hour).ToString("yyyy;MM;dd;HH");
         }
 
-        static string Start(int hour)
-        {
-            return "Year;Month;Day;Hour;Value\n" + At(hour) + ";1,0;750.0;1;0\n";
-        }
+        // A header and a row saved at hour 0 of that day, the start of both files.
+        static readonly string saved = "Year;Month;Day;Hour;Value\n" + At(0) + ";1,0;750.0;1;0\n";
 
         static string Page(int hour, string values)
         {
@@ -35,7 +33,7 @@ namespace MeteoDataDownload
         {
             string data = Page(3, "-1.5;745.3;4;Ю-З;-2.0;-1.0") + Page(6, "-1.0;745.8;2;С-З;;") + Page(9, "0.5;746.1;0;Штиль;;") + Page(12, "2.0;;3;З;;");
 
-            var (output, meteodata, _) = Run(data, Start(0), Start(0));
+            var (output, meteodata, _) = Run(data, saved, saved);
 
             Assert.Equal(new[] { At(3) + ";-1,5;745.3;4;45", At(6) + ";-1,0;745.8;2;135", At(9) + ";0,5;746.1;0;Штиль", At(12) + ";2,0;", "" }, meteodata.Skip(2).Take(5));
             Assert.Contains("Error!", output);
@@ -46,7 +44,7 @@ namespace MeteoDataDownload
         {
             string data = Page(6, "-4.5;745.0;2;З;-5.1;-3.0") + Page(9, "-2.0;745.5;2;З;-4.0;-1.5") + Page(18, "1.2;746.0;3;В;-2.2;2.4");
 
-            var (_, _, minmax) = Run(data, Start(0), Start(0));
+            var (_, _, minmax) = Run(data, saved, saved);
 
             Assert.Equal(new[] { At(6) + ";-5,1", At(18) + ";2,4" }, minmax.Skip(2).Where(l => l != ""));
         }
@@ -56,7 +54,7 @@ namespace MeteoDataDownload
         {
             string data = Page(3, "-1.5;745.3;4;З;;");
 
-            var (_, meteodata, _) = Run(data, Start(0) + At(3) + ";NULL;;;\n\n", Start(0));
+            var (_, meteodata, _) = Run(data, saved + At(3) + ";NULL;;;\n\n", saved);
 
             Assert.Equal(At(3) + ";-1,5;745.3;4;90", meteodata[4]);
         }

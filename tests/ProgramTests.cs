@@ -66,9 +66,10 @@ namespace MeteoDataDownload
             string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(dir);
             string station = "27612", year = day.Year.ToString();
+            string meteodataFile = Path.Combine(dir, "meteodata_" + station + "_" + year + ".csv"), minmaxFile = Path.Combine(dir, "minmax_" + station + "_" + year + ".csv");
             File.WriteAllText(Path.Combine(dir, "archive.csv"), data);
-            File.WriteAllText(Path.Combine(dir, "meteodata_" + station + "_" + year + ".csv"), meteodata);
-            File.WriteAllText(Path.Combine(dir, "minmax_" + station + "_" + year + ".csv"), minmax);
+            File.WriteAllText(meteodataFile, meteodata);
+            File.WriteAllText(minmaxFile, minmax);
 
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
@@ -84,7 +85,7 @@ namespace MeteoDataDownload
             program.WaitForExit();
             archive.Kill();
 
-            return (output, File.ReadAllLines(Path.Combine(dir, "meteodata_" + station + "_" + year + ".csv")), File.ReadAllLines(Path.Combine(dir, "minmax_" + station + "_" + year + ".csv")));
+            return (output, File.ReadAllLines(meteodataFile), File.ReadAllLines(minmaxFile));
         }
 
         static Process Launch(string dir, string port, params string[] args)

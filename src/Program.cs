@@ -22,7 +22,9 @@ namespace MeteoDataDownload
             //Calculate the date to start downloading from 
             int year1 = int.Parse(args[2]);
 
-            if (((year1 % 4 == 0) && (year1 % 100 != 0)) || (year1 % 400 == 0))
+            // mC gives the month lengths of the current year, where the end date falls. The
+            // days of the years downloaded are checked with DateTime.DaysInMonth.
+            if (((year % 4 == 0) && (year % 100 != 0)) || (year % 400 == 0))
             {
                 mC[1] = 29;
             }
@@ -90,7 +92,7 @@ namespace MeteoDataDownload
                 for (int i = dateStart; i <= dateEnd; i++)
                 {
                     //Download data for each day from dateStart to dateEnd (with step = 3 hours)
-                    if ((i % 100 % 3 == 0) && (i % 100 < 24) && (i / 10000 % 100 < 13) && (i / 10000 % 100 > 0) && (i / 100 % 100 <= mC[i / 10000 % 100 - 1]) && (i / 100 % 100 > 0))
+                    if ((i % 100 % 3 == 0) && (i % 100 < 24) && (i / 10000 % 100 < 13) && (i / 10000 % 100 > 0) && (i / 100 % 100 <= DateTime.DaysInMonth(i / 1000000, i / 10000 % 100)) && (i / 100 % 100 > 0))
                     {
                         // Unpacking yyyyMMddHH: i/1000000 is the year, i/10000%100 the month,
                         // i/100%100 the day and i%100 the hour. The variables hold those values
@@ -121,23 +123,24 @@ namespace MeteoDataDownload
                             string download = webClient.DownloadString("http://old.meteoinfo.ru/archive-pogoda/russia/" + args[1] + "/" + args[0] + "/" + month2 + "/" + day2 + "/" + hour2 + "/" + year2);
 
                             Console.WriteLine("Trying to download data from: http://old.meteoinfo.ru/archive-pogoda/russia/" + args[1] + "/" + args[0] + "/" + month2 + "/" + day2 + "/" + hour2 + "/" + year2);
-                            // The date fields are written before parsing. If parsing then fails,
-                            // the row keeps these fields and whatever values were already written.
-                            sw.Write(month2 + ";" + day2 + ";" + hour2 + ";" + year2 + ";");
+                            // The row is built first and written only once every value is parsed,
+                            // so a page that fails to parse leaves an empty line, not a row that
+                            // counts as saved.
+                            string row = month2 + ";" + day2 + ";" + hour2 + ";" + year2 + ";";
 
                             string a3 = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Температура воздуха"))));
                             // The value is the text between the first "<b>" after the label (3
                             // characters removed) and the next '<'. Dots become commas because ';'
                             // separates the CSV fields.
-                            sw.Write(a3.Substring(a3.IndexOf("<b>")).Remove(0, 3).Split('<')[0].Replace('.', ',') + ";");
+                            row += a3.Substring(a3.IndexOf("<b>")).Remove(0, 3).Split('<')[0].Replace('.', ',') + ";";
 
                             string a4 = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Атмосферное давление на уровне станции"))));
                             // 21 is the length of "<td class=pogodacell>". The cell text is taken
                             // up to the next '<'.
-                            sw.Write(a4.Substring(a4.IndexOf("<td class=pogodacell>")).Remove(0, 21).Split('<')[0] + ";");
+                            row += a4.Substring(a4.IndexOf("<td class=pogodacell>")).Remove(0, 21).Split('<')[0] + ";";
 
                             string a5 = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Скорость ветра"))));
-                            sw.Write(a5.Substring(a5.IndexOf("<td class=pogodacell>")).Remove(0, 21).Split('<')[0] + ";");
+                            row += a5.Substring(a5.IndexOf("<td class=pogodacell>")).Remove(0, 21).Split('<')[0] + ";";
 
                             string a6 = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Направление ветра"))));
                             a6 = a6.Substring(a6.IndexOf("<td class=pogodacell>")).Remove(0, 21).Split('<')[0];
@@ -179,14 +182,14 @@ namespace MeteoDataDownload
                                     break;
                             }
 
-                            sw.Write(a6);
+                            sw.Write(row + a6);
                         }
                         catch
                         {
                             Console.WriteLine("Error!");
                         }
 
-                        // Ends the row even after an error, giving an empty or partial line.
+                        // Ends the row even after an error, giving an empty line.
                         sw.WriteLine();
                     }
                 }
@@ -256,7 +259,7 @@ namespace MeteoDataDownload
                     if ((i % 100 == minHour) || (i % 100 == maxHour))
                     {
                         // Same calendar validity check as above, without the 3-hour step.
-                        if ((i % 100 < 24) && (i / 10000 % 100 < 13) && (i / 10000 % 100 > 0) && (i / 100 % 100 <= mC[i / 10000 % 100 - 1]) && (i / 100 % 100 > 0))
+                        if ((i % 100 < 24) && (i / 10000 % 100 < 13) && (i / 10000 % 100 > 0) && (i / 100 % 100 <= DateTime.DaysInMonth(i / 1000000, i / 10000 % 100)) && (i / 100 % 100 > 0))
                         {
                             string day2 = (i / 10000 % 100).ToString(), month2 = (i / 1000000).ToString(), hour2 = (i / 100 % 100).ToString(), year2 = (i % 100).ToString();
 
@@ -281,25 +284,25 @@ namespace MeteoDataDownload
                                 string download = webClient.DownloadString("http://old.meteoinfo.ru/archive-pogoda/russia/" + args[1] + "/" + args[0] + "/" + month2 + "/" + day2 + "/" + hour2 + "/" + year2);
                                 
                                 Console.WriteLine("Trying to download data from: http://old.meteoinfo.ru/archive-pogoda/russia/" + args[1] + "/" + args[0] + "/" + month2 + "/" + day2 + "/" + hour2 + "/" + year2);
-                                sw.Write(month2 + ";" + day2 + ";" + hour2 + ";" + year2 + ";");
+                                string row = month2 + ";" + day2 + ";" + hour2 + ";" + year2 + ";";
 
                                 // Each row holds one value: the maximum at maxHour, otherwise the
                                 // minimum.
                                 if (i % 100 == maxHour)
                                 {
                                     string a3 = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Максимальная температура"))));
-                                    sw.Write(a3.Substring(a3.IndexOf("<b>")).Remove(0, 3).Split('<')[0].Replace('.', ','));
+                                    sw.Write(row + a3.Substring(a3.IndexOf("<b>")).Remove(0, 3).Split('<')[0].Replace('.', ','));
                                 }
                                 else
                                 {
                                     string a3 = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Минимальная температура"))));
-                                    sw.Write(a3.Substring(a3.IndexOf("<b>")).Remove(0, 3).Split('<')[0].Replace('.', ','));
+                                    sw.Write(row + a3.Substring(a3.IndexOf("<b>")).Remove(0, 3).Split('<')[0].Replace('.', ','));
                                 }
 
                             }
                             catch
                             {
-
+                                Console.WriteLine("Error!");
                             }
 
                             sw.WriteLine();

@@ -35,14 +35,14 @@ namespace MeteoDataDownload
 
             var (output, meteodata, _) = Run(data, saved, saved);
 
-            Assert.Equal(new[] { At(3) + ";-1,5;745.3;4;45", At(6) + ";-1,0;745.8;2;135", At(9) + ";0,5;746.1;0;Штиль", At(12) + ";2,0;", "" }, meteodata.Skip(2).Take(5));
+            Assert.Equal(new[] { At(3) + ";-1,5;745.3;4;45", At(6) + ";-1,0;745.8;2;135", At(9) + ";0,5;746.1;0;Штиль", "", "" }, meteodata.Skip(2).Take(5));
             Assert.Contains("Error!", output);
         }
 
         [Fact]
         public void DailyExtremesAreFetchedAtMinHourAndMaxHourOnly()
         {
-            string data = Page(6, "-4.5;745.0;2;З;-5.1;-3.0") + Page(9, "-2.0;745.5;2;З;-4.0;-1.5") + Page(18, "1.2;746.0;3;В;-2.2;2.4");
+            string data = Page(6, "-4.5;745.0;2;З;-5.1;-3.0") + Page(9, "-2.0;745.5;2;З;-4.0;-1.5") + Page(18, "1.2;746.0;3;В;-2.2;2.4") + Page(30, "-3.0;744.0;1;З;;");
 
             var (_, _, minmax) = Run(data, saved, saved);
 

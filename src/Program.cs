@@ -96,23 +96,23 @@ namespace MeteoDataDownload
                     {
                         // Unpacking yyyyMMddHH: i/1000000 is the year, i/10000%100 the month,
                         // i/100%100 the day and i%100 the hour. The variables hold those values
-                        // despite their names, so the URL path and CSV row run
+                        // under the same names, and the URL path and CSV row run
                         // year/month/day/hour.
-                        string day2 = (i / 10000 % 100).ToString(), month2 = (i / 1000000).ToString(), hour2 = (i / 100 % 100).ToString(), year2 = (i % 100).ToString();
+                        string month2 = (i / 10000 % 100).ToString(), year2 = (i / 1000000).ToString(), day2 = (i / 100 % 100).ToString(), hour2 = (i % 100).ToString();
 
                         if (i / 10000 % 100 < 10)
                         {
-                            day2 = "0" + day2;
+                            month2 = "0" + month2;
                         }
 
                         if (i / 100 % 100 < 10)
                         {
-                            hour2 = "0" + hour2;
+                            day2 = "0" + day2;
                         }
 
                         if (i % 100 < 10)
                         {
-                            year2 = "0" + year2;
+                            hour2 = "0" + hour2;
                         }
 
                         try
@@ -120,13 +120,13 @@ namespace MeteoDataDownload
                             // Pages are decoded as UTF-8 so the Cyrillic labels searched for below
                             // can match.
                             webClient.Encoding = Encoding.UTF8;
-                            string download = webClient.DownloadString("http://old.meteoinfo.ru/archive-pogoda/russia/" + args[1] + "/" + args[0] + "/" + month2 + "/" + day2 + "/" + hour2 + "/" + year2);
+                            string download = webClient.DownloadString("http://old.meteoinfo.ru/archive-pogoda/russia/" + args[1] + "/" + args[0] + "/" + year2 + "/" + month2 + "/" + day2 + "/" + hour2);
 
-                            Console.WriteLine("Trying to download data from: http://old.meteoinfo.ru/archive-pogoda/russia/" + args[1] + "/" + args[0] + "/" + month2 + "/" + day2 + "/" + hour2 + "/" + year2);
+                            Console.WriteLine("Trying to download data from: http://old.meteoinfo.ru/archive-pogoda/russia/" + args[1] + "/" + args[0] + "/" + year2 + "/" + month2 + "/" + day2 + "/" + hour2);
                             // The row is built first and written only once every value is parsed,
                             // so a page that fails to parse leaves an empty line, not a row that
                             // counts as saved.
-                            string row = month2 + ";" + day2 + ";" + hour2 + ";" + year2 + ";";
+                            string row = year2 + ";" + month2 + ";" + day2 + ";" + hour2 + ";";
 
                             string a3 = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Температура воздуха"))));
                             // The value is the text between the first "<b>" after the label (3
@@ -261,30 +261,30 @@ namespace MeteoDataDownload
                         // Same calendar validity check as above, without the 3-hour step.
                         if ((i % 100 < 24) && (i / 10000 % 100 < 13) && (i / 10000 % 100 > 0) && (i / 100 % 100 <= DateTime.DaysInMonth(i / 1000000, i / 10000 % 100)) && (i / 100 % 100 > 0))
                         {
-                            string day2 = (i / 10000 % 100).ToString(), month2 = (i / 1000000).ToString(), hour2 = (i / 100 % 100).ToString(), year2 = (i % 100).ToString();
+                            string month2 = (i / 10000 % 100).ToString(), year2 = (i / 1000000).ToString(), day2 = (i / 100 % 100).ToString(), hour2 = (i % 100).ToString();
 
                             if (i / 10000 % 100 < 10)
                             {
-                                day2 = "0" + day2;
+                                month2 = "0" + month2;
                             }
 
                             if (i / 100 % 100 < 10)
                             {
-                                hour2 = "0" + hour2;
+                                day2 = "0" + day2;
                             }
 
                             if (i % 100 < 10)
                             {
-                                year2 = "0" + year2;
+                                hour2 = "0" + hour2;
                             }
 
                             try
                             {
                                 webClient.Encoding = Encoding.UTF8;
-                                string download = webClient.DownloadString("http://old.meteoinfo.ru/archive-pogoda/russia/" + args[1] + "/" + args[0] + "/" + month2 + "/" + day2 + "/" + hour2 + "/" + year2);
+                                string download = webClient.DownloadString("http://old.meteoinfo.ru/archive-pogoda/russia/" + args[1] + "/" + args[0] + "/" + year2 + "/" + month2 + "/" + day2 + "/" + hour2);
                                 
-                                Console.WriteLine("Trying to download data from: http://old.meteoinfo.ru/archive-pogoda/russia/" + args[1] + "/" + args[0] + "/" + month2 + "/" + day2 + "/" + hour2 + "/" + year2);
-                                string row = month2 + ";" + day2 + ";" + hour2 + ";" + year2 + ";";
+                                Console.WriteLine("Trying to download data from: http://old.meteoinfo.ru/archive-pogoda/russia/" + args[1] + "/" + args[0] + "/" + year2 + "/" + month2 + "/" + day2 + "/" + hour2);
+                                string row = year2 + ";" + month2 + ";" + day2 + ";" + hour2 + ";";
 
                                 // Each row holds one value: the maximum at maxHour, otherwise the
                                 // minimum.

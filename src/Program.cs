@@ -11,7 +11,7 @@ namespace MeteoDataDownload
         {
             WebClient webClient = new WebClient();
 
-            int[] mC = { 31, 28, 31, 30, 31, 30, 31, 31, 30, 31, 30, 31 };
+            int[] monthLengths = { 31, 28, 31, 30, 31, 30, 31, 31, 30, 31, 30, 31 };
             int dateStart;
 
             int year = DateTime.Now.Year, month = DateTime.Now.Month, day = DateTime.Now.Day, hour = DateTime.Now.Hour;
@@ -22,11 +22,11 @@ namespace MeteoDataDownload
             //Calculate the date to start downloading from 
             int year1 = int.Parse(args[2]);
 
-            // mC gives the month lengths of the current year, where the end date falls. The
-            // days of the years downloaded are checked with DateTime.DaysInMonth.
+            // monthLengths holds the current year's, where the end date falls. The days of the
+            // years downloaded are checked with DateTime.DaysInMonth.
             if (((year % 4 == 0) && (year % 100 != 0)) || (year % 400 == 0))
             {
-                mC[1] = 29;
+                monthLengths[1] = 29;
             }
 
             int month1 = 1;
@@ -81,7 +81,7 @@ namespace MeteoDataDownload
                 {
                     dateEnd = month == 1
                         ? 18 + 100 * (31 + 100 * (12 + 100 * (year - 1)))
-                        : 18 + 100 * (mC[month - 2] + 100 * ((month - 1) + 100 * year));
+                        : 18 + 100 * (monthLengths[month - 2] + 100 * ((month - 1) + 100 * year));
                 }
             }
 
@@ -128,61 +128,61 @@ namespace MeteoDataDownload
                             // counts as saved.
                             string row = year2 + ";" + month2 + ";" + day2 + ";" + hour2 + ";";
 
-                            string a3 = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Температура воздуха"))));
+                            string temperature = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Температура воздуха"))));
                             // The value is the text between the first "<b>" after the label (3
                             // characters removed) and the next '<'. Dots become commas because ';'
                             // separates the CSV fields.
-                            row += a3.Substring(a3.IndexOf("<b>")).Remove(0, 3).Split('<')[0].Replace('.', ',') + ";";
+                            row += temperature.Substring(temperature.IndexOf("<b>")).Remove(0, 3).Split('<')[0].Replace('.', ',') + ";";
 
-                            string a4 = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Атмосферное давление на уровне станции"))));
+                            string pressure = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Атмосферное давление на уровне станции"))));
                             // 21 is the length of "<td class=pogodacell>". The cell text is taken
                             // up to the next '<'.
-                            row += a4.Substring(a4.IndexOf("<td class=pogodacell>")).Remove(0, 21).Split('<')[0] + ";";
+                            row += pressure.Substring(pressure.IndexOf("<td class=pogodacell>")).Remove(0, 21).Split('<')[0] + ";";
 
-                            string a5 = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Скорость ветра"))));
-                            row += a5.Substring(a5.IndexOf("<td class=pogodacell>")).Remove(0, 21).Split('<')[0] + ";";
+                            string windSpeed = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Скорость ветра"))));
+                            row += windSpeed.Substring(windSpeed.IndexOf("<td class=pogodacell>")).Remove(0, 21).Split('<')[0] + ";";
 
-                            string a6 = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Направление ветра"))));
-                            a6 = a6.Substring(a6.IndexOf("<td class=pogodacell>")).Remove(0, 21).Split('<')[0];
+                            string windDirection = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Направление ветра"))));
+                            windDirection = windDirection.Substring(windDirection.IndexOf("<td class=pogodacell>")).Remove(0, 21).Split('<')[0];
 
                             // Compass labels become degrees, with the first label at 0 and each
                             // step adding 45. Any label not listed is written unchanged.
-                            switch (a6)
+                            switch (windDirection)
                             {
                                 case "Ю":
-                                    a6 = "0";
+                                    windDirection = "0";
                                     break;
 
                                 case "Ю-З":
-                                    a6 = "45";
+                                    windDirection = "45";
                                     break;
 
                                 case "З":
-                                    a6 = "90";
+                                    windDirection = "90";
                                     break;
 
                                 case "С-З":
-                                    a6 = "135";
+                                    windDirection = "135";
                                     break;
 
                                 case "С":
-                                    a6 = "180";
+                                    windDirection = "180";
                                     break;
 
                                 case "С-В":
-                                    a6 = "225";
+                                    windDirection = "225";
                                     break;
 
                                 case "В":
-                                    a6 = "270";
+                                    windDirection = "270";
                                     break;
 
                                 case "Ю-В":
-                                    a6 = "315";
+                                    windDirection = "315";
                                     break;
                             }
 
-                            sw.Write(row + a6);
+                            sw.Write(row + windDirection);
                         }
                         catch
                         {
@@ -244,7 +244,7 @@ namespace MeteoDataDownload
                 {
                     dateEnd = month == 1
                         ? 18 + 100 * (31 + 100 * (12 + 100 * (year - 1)))
-                        : 18 + 100 * (mC[month - 2] + 100 * ((month - 1) + 100 * year));
+                        : 18 + 100 * (monthLengths[month - 2] + 100 * ((month - 1) + 100 * year));
                 }
             }
 
@@ -290,13 +290,13 @@ namespace MeteoDataDownload
                                 // minimum.
                                 if (i % 100 == maxHour)
                                 {
-                                    string a3 = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Максимальная температура"))));
-                                    sw.Write(row + a3.Substring(a3.IndexOf("<b>")).Remove(0, 3).Split('<')[0].Replace('.', ','));
+                                    string temperature = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Максимальная температура"))));
+                                    sw.Write(row + temperature.Substring(temperature.IndexOf("<b>")).Remove(0, 3).Split('<')[0].Replace('.', ','));
                                 }
                                 else
                                 {
-                                    string a3 = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Минимальная температура"))));
-                                    sw.Write(row + a3.Substring(a3.IndexOf("<b>")).Remove(0, 3).Split('<')[0].Replace('.', ','));
+                                    string temperature = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Минимальная температура"))));
+                                    sw.Write(row + temperature.Substring(temperature.IndexOf("<b>")).Remove(0, 3).Split('<')[0].Replace('.', ','));
                                 }
 
                             }

@@ -128,21 +128,21 @@ namespace MeteoDataDownload
                             // counts as saved.
                             string row = year2 + ";" + month2 + ";" + day2 + ";" + hour2 + ";";
 
-                            string temperature = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Температура воздуха"))));
+                            string temperature = download.Substring(download.IndexOf("Температура воздуха"));
                             // The value is the text between the first "<b>" after the label (3
                             // characters removed) and the next '<'. Dots become commas because ';'
                             // separates the CSV fields.
                             row += temperature.Substring(temperature.IndexOf("<b>")).Remove(0, 3).Split('<')[0].Replace('.', ',') + ";";
 
-                            string pressure = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Атмосферное давление на уровне станции"))));
+                            string pressure = download.Substring(download.IndexOf("Атмосферное давление на уровне станции"));
                             // 21 is the length of "<td class=pogodacell>". The cell text is taken
                             // up to the next '<'.
                             row += pressure.Substring(pressure.IndexOf("<td class=pogodacell>")).Remove(0, 21).Split('<')[0] + ";";
 
-                            string windSpeed = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Скорость ветра"))));
+                            string windSpeed = download.Substring(download.IndexOf("Скорость ветра"));
                             row += windSpeed.Substring(windSpeed.IndexOf("<td class=pogodacell>")).Remove(0, 21).Split('<')[0] + ";";
 
-                            string windDirection = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Направление ветра"))));
+                            string windDirection = download.Substring(download.IndexOf("Направление ветра"));
                             windDirection = windDirection.Substring(windDirection.IndexOf("<td class=pogodacell>")).Remove(0, 21).Split('<')[0];
 
                             // Compass labels become degrees, with the first label at 0 and each
@@ -290,12 +290,12 @@ namespace MeteoDataDownload
                                 // minimum.
                                 if (i % 100 == maxHour)
                                 {
-                                    string temperature = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Максимальная температура"))));
+                                    string temperature = download.Substring(download.IndexOf("Максимальная температура"));
                                     sw.Write(row + temperature.Substring(temperature.IndexOf("<b>")).Remove(0, 3).Split('<')[0].Replace('.', ','));
                                 }
                                 else
                                 {
-                                    string temperature = download.Substring(download.IndexOf(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Минимальная температура"))));
+                                    string temperature = download.Substring(download.IndexOf("Минимальная температура"));
                                     sw.Write(row + temperature.Substring(temperature.IndexOf("<b>")).Remove(0, 3).Split('<')[0].Replace('.', ','));
                                 }
 
